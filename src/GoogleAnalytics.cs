@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -10,7 +11,7 @@ namespace Updater
     {
         private const string MEASUREMENT_ID = "YOUR_MEASUREMENT_ID";
         private const string API_SECRET = "YOUR_API_SECRET";
-        private const string HTTPS_URL_BASE = "https://www.google-analytics.com/mp/collect";
+        private static readonly string HTTPS_URL_BASE = ConfigurationManager.AppSettings["AnalyticsUrl"] ?? "https://www.google-analytics.com/mp/collect";
         private readonly HttpClient _client;
 
         public GoogleAnalytics(HttpClient client)

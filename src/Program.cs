@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -19,9 +20,9 @@ namespace Updater
     {
         private static readonly HttpClient _httpClient;
 
-        private const string DEFAULT_DOWNLOAD_URL = "https://downloads.example/FanControl.Releases/master/FanControl.zip";
-        private const string LATEST_RELEASE_URL = "https://api.downloads.example/repos/fancontrol.releases/releases/latest";
-        private const string VERSION_URL = "https://downloads.example/FanControl.Releases/master/version.json";
+        private static readonly string DEFAULT_DOWNLOAD_URL = ConfigurationManager.AppSettings["DefaultDownloadUrl"] ?? "https://downloads.example/FanControl.Releases/master/FanControl.zip";
+        private static readonly string LATEST_RELEASE_URL = ConfigurationManager.AppSettings["LatestReleaseUrl"] ?? "https://api.downloads.example/repos/fancontrol.releases/releases/latest";
+        private static readonly string VERSION_URL = ConfigurationManager.AppSettings["VersionUrl"] ?? "https://downloads.example/FanControl.Releases/master/version.json";
         private const string TEMP_INSTALLER_FILE = "temp_fancontrol_installer.exe";
 
         private static string WORKING_DIR;
