@@ -19,6 +19,7 @@ namespace Updater.Tests
         private const string Script = "#!/bin/sh\necho \"$@\" > arguments.txt\n";
         private const string Asset48 = "/releases/download/V250/FanControl_net_4_8.zip";
         private static readonly string Built = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string Stubs = FindStubs();
         private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         private string App => Path.Combine(_root, "app");
         private ReleaseServer _server;
@@ -28,6 +29,13 @@ namespace Updater.Tests
         {
             _server?.Stop();
             try { Directory.Delete(_root, true); } catch (IOException) { }
+        }
+
+        private static string FindStubs()
+        {
+            var folder = new DirectoryInfo(Built);
+            while (!Directory.Exists(Path.Combine(folder.FullName, "stubs"))) folder = folder.Parent;
+            return Path.Combine(folder.FullName, "stubs");
         }
 
         private void Write(string path, string content)
@@ -48,14 +56,11 @@ namespace Updater.Tests
 
         private string Run(string args)
         {
-            var stubs = new DirectoryInfo(Built);
-            while (!Directory.Exists(Path.Combine(stubs.FullName, "stubs"))) stubs = stubs.Parent;
-            var stubsPath = Path.Combine(stubs.FullName, "stubs");
             Directory.CreateDirectory(App);
             File.Copy(Path.Combine(Built, "Updater.exe"), Path.Combine(App, "Updater.exe"));
-            File.WriteAllText(Path.Combine(App, "Updater.exe.config"), File.ReadAllText(Path.Combine(stubsPath, "Updater.exe.config")).Replace("127.0.0.1:5081", "127.0.0.1:" + _port));
+            File.WriteAllText(Path.Combine(App, "Updater.exe.config"), File.ReadAllText(Path.Combine(Stubs, "Updater.exe.config")).Replace("127.0.0.1:5081", "127.0.0.1:" + _port));
             var start = new ProcessStartInfo("mono", "Updater.exe " + args) { WorkingDirectory = App, UseShellExecute = false, RedirectStandardOutput = true };
-            start.EnvironmentVariables["PATH"] = stubsPath + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            start.EnvironmentVariables["PATH"] = Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             using (var process = Process.Start(start))
             {
                 var output = process.StandardOutput.ReadToEnd();

@@ -21,7 +21,8 @@ namespace Stubs
         public const string VersionPath = "/FanControl.Releases/master/version.json";
         public const string DefaultZipPath = "/FanControl.Releases/master/FanControl.zip";
 
-        // Every GET answer by path, computed from FOLDER and NUMBER; a test may replace or remove one.
+        // Every GET answer by path, computed from FOLDER and NUMBER and given on the one
+        // listening thread; a test may replace or remove one.
         public readonly Dictionary<string, Func<byte[]>> Answers = new Dictionary<string, Func<byte[]>>();
         // The bodies of the analytics events received.
         public readonly List<string> Events = new List<string>();
@@ -41,7 +42,7 @@ namespace Stubs
             var checksums = new Dictionary<string, string>();
             foreach (var asset in assets)
             {
-                Answers[$"/releases/download/V{number}/{asset.Key}"] = () => { lock (served) served[asset.Key]++; return asset.Value; };
+                Answers[$"/releases/download/V{number}/{asset.Key}"] = () => { served[asset.Key]++; return asset.Value; };
                 var match = Regex.Match(asset.Key, @"^FanControl_net_(\d+)_(\d+)(\.zip|_Installer\.exe)$");
                 if (!match.Success)
                 {
@@ -98,7 +99,7 @@ namespace Stubs
             if (context.Request.HttpMethod == "POST" && path == "/mp/collect")
             {
                 var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                lock (Events) Events.Add(body);
+                Events.Add(body);
                 Console.WriteLine("Analytics event: " + body);
                 context.Response.StatusCode = 204;
             }
