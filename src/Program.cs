@@ -124,6 +124,9 @@ namespace Updater
 
             CloseFanControlIfOpened();
 
+            // The portable archive is extracted into a temporary folder first, and over the install only once its checksum is valid
+            var archive = new MemoryStream();
+            var extractDir = new DirectoryInfo(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             if (useInstaller && downloadUrl.EndsWith(".exe"))
             {
                 // We don't extract, we download the temp file
@@ -136,7 +139,8 @@ namespace Updater
             else
             {
                 Console.WriteLine("Extracting archive...");
-                var extractResult = Extract(downloadResult.Content, workingDir);
+                await downloadResult.Content.CopyToAsync(archive);
+                var extractResult = Extract(new MemoryStream(archive.ToArray()), extractDir);
                 if (!extractResult.IsSuccess)
                 {
                     Console.WriteLine(string.Format("Extract failed: {0}", extractResult.Exception));
@@ -148,7 +152,7 @@ namespace Updater
             if (!useInstaller)
             {
                 // Portable version
-                filePath = Path.Combine(workingDir.FullName, dotnetMajorVersion >= 7 ? "FanControl.dll" : "FanControl.exe");
+                filePath = Path.Combine(extractDir.FullName, dotnetMajorVersion >= 7 ? "FanControl.dll" : "FanControl.exe");
             }
             else
             {
@@ -157,6 +161,10 @@ namespace Updater
 
             Console.WriteLine("Validating checksums...");
             var hashString = GetHashString(filePath);
+            if (!useInstaller)
+            {
+                extractDir.Delete(true);
+            }
             if (hashString != expectedHash.ToLowerInvariant())
             {
                 Console.WriteLine("ERROR: Checksum validation failed.");
@@ -177,6 +185,15 @@ namespace Updater
                 if (process.ExitCode != 0)
                 {
                     Console.WriteLine($"Installer failed and exited with code {process.ExitCode}");
+                    return false;
+                }
+            }
+            else
+            {
+                var extractResult = Extract(new MemoryStream(archive.ToArray()), workingDir);
+                if (!extractResult.IsSuccess)
+                {
+                    Console.WriteLine(string.Format("Extract failed: {0}", extractResult.Exception));
                     return false;
                 }
             }
@@ -358,6 +375,11 @@ namespace Updater
                         if (!Directory.Exists(parentDirectory))
                         {
                             Directory.CreateDirectory(parentDirectory);
+                        }
+                        // A directory entry: its folder is made above
+                        if (entry.Name.Length == 0)
+                        {
+                            continue;
                         }
                         using (FileStream fileStream = File.Create(path))
                         {

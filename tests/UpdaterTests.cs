@@ -81,11 +81,13 @@ namespace Updater.Tests
         public void PortableUpdateExtractsReportsAndRestarts()
         {
             Write("release/FanControl_net_4_8/FanControl.exe", Script);
+            Write("release/FanControl_net_4_8/Plugins/Plugin.dll", "plugin");
             Serve();
             var output = Run("");
             Assert.Contains("/FanControl_net_4_8.zip", output);
             Assert.Contains("Success! Fan Control V250 will start...", output);
             Assert.Equal(Script, File.ReadAllText(Path.Combine(App, "FanControl.exe")));
+            Assert.Equal("plugin", File.ReadAllText(Path.Combine(App, "Plugins", "Plugin.dll")));
             Assert.Contains("\"params\":{\"version\":\"250\",\"dotnet_version\":\"4\",\"installer\":\"False\"}", Assert.Single(_server.Events));
             Assert.Equal("-w", Restarted());
         }
@@ -154,8 +156,10 @@ namespace Updater.Tests
         [InlineData(Asset48, null, "Download failed:", true)]
         public void FailureStopsTheUpdateAndRestartsTheProgram(string path, string answer, string message, bool downloading)
         {
+            // The installed FanControl.exe, which a failed update leaves as it is.
+            var installed = Script + "# V249\n";
             Write("release/FanControl_net_4_8/FanControl.exe", Script);
-            Write("app/FanControl.exe", Script);
+            Write("app/FanControl.exe", installed);
             Serve();
             if (answer == null) _server.Answers.Remove(path); else _server.Answers[path] = () => Encoding.UTF8.GetBytes(answer);
             var output = Run("");
@@ -163,6 +167,7 @@ namespace Updater.Tests
             Assert.Equal(downloading, output.Contains("Downloading Fan Control"));
             Assert.DoesNotContain("Success!", output);
             Assert.Contains("Restarting Fan Control...", output);
+            Assert.Equal(installed, File.ReadAllText(Path.Combine(App, "FanControl.exe")));
             Assert.Equal("-w", Restarted());
         }
 

@@ -134,6 +134,11 @@ namespace Stubs
             var stream = new MemoryStream();
             using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
             {
+                // An entry for each sub-folder too, as many zip tools write.
+                foreach (var subfolder in Directory.GetDirectories(directory, "*", SearchOption.AllDirectories))
+                {
+                    archive.CreateEntry(subfolder.Substring(directory.Length + 1).Replace('\\', '/') + "/");
+                }
                 foreach (var file in Directory.GetFiles(directory, "*", SearchOption.AllDirectories))
                 {
                     var bytes = File.ReadAllBytes(file);
