@@ -18,7 +18,7 @@ namespace Updater.Tests
         // A FanControl.exe that shows how it was restarted.
         private const string Script = "#!/bin/sh\necho \"$@\" > arguments.txt\n";
         private const string Asset48 = "/releases/download/V250/FanControl_net_4_8.zip";
-        private static readonly string Built = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string Built = Path.GetDirectoryName(typeof(UpdaterTests).Assembly.Location);
         private static readonly string Stubs = FindStubs();
         private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         private string App => Path.Combine(_root, "app");
