@@ -45,14 +45,14 @@ namespace Updater
             {
                 try
                 {
-                    var res = await _client.PostAsync(apiUrl, content);
+                    await _client.PostAsync(apiUrl, content);
                     return Result.Success();
 
                 }
                 catch
                 {
                     return Result.Fail();
-                };
+                }
             }
         }
         private static string GetEnvUrlString()

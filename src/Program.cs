@@ -29,7 +29,7 @@ namespace Updater
 
         static Program()
         {
-            WORKING_DIR = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+            WORKING_DIR = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             _httpClient = new HttpClient();
             _httpClient.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true };
         }
