@@ -69,9 +69,8 @@ namespace Updater
                 dotnetMajorVersion = 8;
             }
 
-            var useInstaller = ExtractArgumentOption(args, new[] { "-i", }, out var installerPath) 
-                ? true
-                : currentDirectory.EnumerateFiles("unins*.exe").Any();
+            var useInstaller = ExtractArgumentOption(args, new[] { "-i", }, out _)
+                || currentDirectory.EnumerateFiles("unins*.exe").Any();
 
             return await Update(currentDirectory, dotnetMajorVersion, useInstaller);
         }
@@ -306,7 +305,7 @@ namespace Updater
             Console.WriteLine(message);
         }
 
-        private static async Task<Stream> Download(string zipUrl)
+        private static async Task<Stream> Download(string url)
         {
             HttpClient client = new HttpClient();
             var headers = client.DefaultRequestHeaders;
@@ -315,7 +314,7 @@ namespace Updater
             AddUserAgent(headers);
             headers.TryAddWithoutValidation("Accept-Charset", "ISO-8859-1");
 
-            return await client.GetStreamAsync(zipUrl);
+            return await client.GetStreamAsync(url);
         }
 
         private static void AddUserAgent(HttpRequestHeaders headers)
