@@ -87,7 +87,7 @@ namespace Updater
 
             var downloadUrl = GetDownloadUrl(dotnetMajorVersion, useInstaller, latestReleaseResult.Content);
 
-            if (downloadUrl.EndsWith("zip") & useInstaller)
+            if (downloadUrl.EndsWith("zip") && useInstaller)
             {
                 Console.WriteLine(string.Format("Could not find a fan control installer with .NET version {0}", dotnetMajorVersion));
                 Console.WriteLine("Reverting to default portable version");
